@@ -522,7 +522,7 @@ namespace DalroZo
             }
             if (hasURLField)
             {
-                urlStyle = dr["URL"].ToString();
+                urlStyle = dr[urlField].ToString();
                 if (trace)
                 {
                     dmp += "|URL=" + urlStyle;
