@@ -21,7 +21,7 @@
 <wp:WebPartManager ID="Manager" runat="server" />
 <ae:CalvoTix ID="OrgChart" runat="server" Title="Org Chart" ListName="Staff" NodeColumn="Title" ParentColumn="Manager"
     RootUser="Bob Stone" ChartType="Cards" NodeCollapse="true" PrintButton="true"
-    Template="<b>{Title}</b><br>{JobTitle}<br>{mail:Email}{phone:Phone}[{Dept}]" />
+    Template="<b>{Title}</b><br>{JobTitle}<br>{mail:Email}{phone:Phone} [{Dept}]" />
 <asp:Literal ID="ToolPane" runat="server" />
 </form>
 </body>
