@@ -1,8 +1,6 @@
 // Stand-in for the parts of ASP.NET's web-part framework that Mono's System.Web lacks: a WebPart that
 // renders as a Panel, with editor parts and personalization through the page's WebPartManager, and
 // the ConnectionConsumer attribute. Compiled into the part's own assembly, where it wins over Mono's.
-using System.Web.UI.WebControls;
-
 namespace System.Web.UI.WebControls.WebParts
 {
     public class WebPart : Panel
