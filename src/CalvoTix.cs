@@ -295,7 +295,7 @@ namespace DalroZo
             if ((Page.Request.QueryString["AEdisabled"] == "1") || (Title.EndsWith("/disabled"))) { return; }
             dmp += "<li><b>OnLoad</b>";
             SPVersion = SPFarm.Local.BuildVersion.Major;
-            var ua = System.Web.HttpContext.Current.Request.UserAgent.ToLower();
+            var ua = (System.Web.HttpContext.Current.Request.UserAgent ?? "").ToLower();
             dmp = dmp + "<br>UA=" + SPHttpUtility.HtmlEncode(ua);
             chromeBrowser = ua.Contains("chrome/");
             if ((SPVersion == 14) && (ChartType == ChartTypeOption.Chart) && !chromeBrowser)
@@ -595,7 +595,7 @@ namespace DalroZo
                     foreach (DataColumn col in dt.Columns)
                     {
                         string columnName = col.ColumnName.Replace("_x0020_", " ");
-                        string inValue = dr[col.ColumnName].ToString();
+                        string inValue = SPHttpUtility.HtmlEncode(dr[col.ColumnName].ToString());
                         var vPos = inValue.IndexOf("|");
                         if (vPos > 0)
                         {
@@ -627,7 +627,7 @@ namespace DalroZo
                 string titleBox = "";
                 if (string.IsNullOrEmpty(_Template))
                 {
-                    titleBox = node;
+                    titleBox = SPHttpUtility.HtmlEncode(node);
                 }
                 if (!string.IsNullOrEmpty(photoSrc))
                 {
@@ -665,7 +665,7 @@ namespace DalroZo
                     extraStyle = extraStyle + ";background:" + directReportColor;
                 }
                 if (chartNodeCount > 0) { rowData += ","; }
-                rowData += "[{v:'" + node.ToLower().Trim() + "', f:'" + titleBox.Replace("'", "").Replace("~", "\\'") + "'},'" + parent.ToLower().Trim() + "', '" + detailUrl + "']\n";
+                rowData += "[{v:'" + node.ToLower().Trim() + "', f:'" + titleBox.Replace("'", "").Replace("~", "\\'") + "'},'" + parent.ToLower().Trim() + "', '" + System.Web.HttpUtility.JavaScriptStringEncode(detailUrl) + "']\n";
                 if (!string.IsNullOrEmpty(extraStyle))
                 {
                     rowProperties += "data.setRowProperty(" + chartNodeCount + ",'style', '" + extraStyle + "');\n";
@@ -774,7 +774,7 @@ namespace DalroZo
                     foreach (DataColumn col in dt.Columns)
                     {
                         string columnName = col.ColumnName.Replace("_x0020_", " ");
-                        string inValue = dr[col.ColumnName].ToString();
+                        string inValue = SPHttpUtility.HtmlEncode(dr[col.ColumnName].ToString());
                         if (col.ColumnName == "ID")
                         {
                             lookupValue = inValue;
@@ -1108,7 +1108,7 @@ namespace DalroZo
                             {
                                 dmp += "<br>Photo Column=" + hasPhotoField;
                             }
-                            string cacheFlags = listType.ToString() + "|" + hasAttachField + "|" + hasPhotoField + "|" + hasColorField + "|" + hasURLField;
+                            string cacheFlags = listType.ToString() + "|" + hasAttachField + "|" + hasPhotoField + "|" + hasColorField + "|" + hasURLField + "|" + listUrl + "|" + detailUrl;
                             string viewName = _ViewName;
                             if (trace)
                             {
@@ -1146,6 +1146,7 @@ namespace DalroZo
                             {
                                 System.Web.HttpContext.Current.Cache.Insert(cacheName, dt, null, DateTime.Now.AddMinutes(_CacheDuration), TimeSpan.Zero);
                                 System.Web.HttpContext.Current.Cache.Insert(cacheName + "$", cacheFlags, null, DateTime.Now.AddMinutes(_CacheDuration), TimeSpan.Zero);
+                                System.Web.HttpContext.Current.Cache.Insert(cacheName + "#", myList, null, DateTime.Now.AddMinutes(_CacheDuration), TimeSpan.Zero);
                                 if (trace)
                                 {
                                     dmp += "<br>Data added to cache..";
@@ -1198,8 +1199,9 @@ namespace DalroZo
                 {
                     dmp += "<li>cacheflags=" + cf;
                 }
-                var arr = cf.Split('|');
+                var arr = cf.Split(new char[] { '|' }, 7);
                 listType = int.Parse(arr[0]);
+                isExternalList = (listType == 600);
                 if (trace)
                 {
                     dmp += "<li>ListType=" + listType;
@@ -1208,6 +1210,9 @@ namespace DalroZo
                 hasPhotoField = (arr[2] == "True");
                 hasColorField = (arr[3] == "True");
                 hasURLField = (arr[4] == "True");
+                listUrl = arr[5];
+                detailUrl = arr[6];
+                myList = (SPList)System.Web.HttpContext.Current.Cache[cacheName + "#"];
             }
             try
             {

@@ -54,7 +54,10 @@ public sealed class ExampleHost : IDisposable
     string Send(HttpRequestMessage request, string agent)
     {
         using var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + Port + "/"), Timeout = TimeSpan.FromMinutes(2) };
-        request.Headers.UserAgent.ParseAdd(agent);
+        if (agent != null)
+        {
+            request.Headers.UserAgent.ParseAdd(agent);
+        }
         try
         {
             return client.Send(request).Content.ReadAsStringAsync().Result;

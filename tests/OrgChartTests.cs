@@ -46,6 +46,9 @@ public class OrgChartTests : IClassFixture<ExampleHost>
         Assert.Contains("<a href='mailto:bob.stone@example.com'><img src='/_layouts/15/images/DalroZo/mail.png'", page);
         Assert.Contains("/_layouts/15/images/DalroZo/phone.png' border=0 width=16 style='vertical-align:text-bottom' title='phone number'>&nbsp;555-0102", page);
         Assert.Contains("<p class=AEOCfooter style='padding-top:6px'>Sales</p></div>", page);
+        // Item values are shown as text, not read as markup.
+        Assert.Contains(">Head of R&amp;D &lt;acting&gt;</div>", host.Get(Part("SiteName=hr", "ListName=People", "ParentColumn=Boss",
+            "RootUser=Lia Hart", "Template={Role}")));
     }
 
     [Fact]
@@ -82,6 +85,11 @@ public class OrgChartTests : IClassFixture<ExampleHost>
         Assert.Contains("data.setRowProperty(" + rows.FindIndex(r => r[0] == "bob stone") + ",'style', ';background:red');", page);
         Assert.Contains("data.setRowProperty(" + rows.FindIndex(r => r[0] == "dan ruiz") + ",'style', ';background:green');", page);
         Assert.Contains("data.setRowProperty(" + rows.FindIndex(r => r[0] == "hank moss") + ",'style', ';background:blue');", page);
+        // A tooltip with an apostrophe stays one script string; item values in a box are text.
+        page = host.Get(Part("ChartType=Chart", "SiteName=hr", "ListName=People", "ParentColumn=Boss", "RootUser=Lia Hart",
+            "Template={Role}", "TooltipColumn=Role"));
+        Assert.Equal("Lia\\u0027s deputy", Rows(page).Single(r => r[0] == "max bell")[2]);
+        Assert.Contains("f:'Head of R&amp;D &lt;acting&gt;'", page);
     }
 
     [Fact]
@@ -97,6 +105,7 @@ public class OrgChartTests : IClassFixture<ExampleHost>
     public void GoogleChart_OnSharePoint2010OtherBrowsersGetIE10Mode()
     {
         Assert.Contains("IE=10", host.Get("sp2010/" + Part("ChartType=Chart"), ExampleHost.OtherAgent));
+        Assert.Contains("IE=10", host.Get("sp2010/" + Part("ChartType=Chart"), null));
         Assert.DoesNotContain("IE=10", host.Get("sp2010/" + Part("ChartType=Chart")));
         Assert.Contains("/_layouts/images/DalroZo/ArrowUp.svg", host.Get("sp2010/" + Part()));
     }
@@ -155,11 +164,17 @@ public class OrgChartTests : IClassFixture<ExampleHost>
     [Fact]
     public void DataSource_CacheAndItsBypass()
     {
-        string cached = Part("CacheDuration=5", "Options=trace=1");
+        string cached = Part("CacheDuration=5", "Options=trace=1|photocolumn=", "DetailViewTemplate=Card");
         Assert.Contains("Data added to cache..", host.Get(cached + "&aecache=0"));
         string second = host.Get(cached);
         Assert.Contains("getting data from cache", second);
         Assert.Contains("root:Bob Stone", Boxes(second));
+        // Served from the cache, the boxes still have their attachment photos and detail view links.
+        Assert.Contains("src='/Lists/Staff/Attachments/5/eve.png'", second);
+        Assert.Contains("AEDVList=Staff&AEDVId=4&AEDVTemplate=DalroZo|Card'", second);
+        string pictures = Part("CacheDuration=5", "ListName=Pictures", "RootUser=Lia Hart");
+        host.Get(pictures + "&aecache=0");
+        Assert.Contains("src='/Lists/Pictures/max.png'", host.Get(pictures));
         string flushed = host.Get(cached + "&aecache=0");
         Assert.Contains("Cache flushed", flushed);
         Assert.Contains("Data added to cache..", flushed);
