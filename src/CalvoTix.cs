@@ -431,8 +431,8 @@ namespace DalroZo
         {
             string photoSrc = "";
             string colorStyle = "";
-            string urlStyle = "";
-            string detailUrl = "";
+            string linkUrl = "";
+            string tooltip = "";
             if ((listType == 109) || (listType == 101))
             {
                 photoColumn = "FileLeafRef";
@@ -522,16 +522,16 @@ namespace DalroZo
             }
             if (hasURLField)
             {
-                urlStyle = dr[urlField].ToString();
+                linkUrl = dr[urlField].ToString();
                 if (trace)
                 {
-                    dmp += "|URL=" + urlStyle;
+                    dmp += "|URL=" + linkUrl;
                 }
-                var strpos = urlStyle.IndexOf(",");
+                var strpos = linkUrl.IndexOf(",");
                 if (strpos > 0)
                 {
-                    detailUrl = urlStyle.Substring(strpos + 2);
-                    urlStyle = urlStyle.Substring(0, strpos);
+                    tooltip = linkUrl.Substring(strpos + 2);
+                    linkUrl = linkUrl.Substring(0, strpos);
                 }
             }
             if (!string.IsNullOrEmpty(_TooltipColumn))
@@ -543,7 +543,7 @@ namespace DalroZo
                     {
                         if (trace)
                         {
-                            dmp += "|Tip=" + detailUrl;
+                            dmp += "|Tip=" + tooltip;
                         }
                         if (tt.Contains("|"))
                         {
@@ -562,7 +562,7 @@ namespace DalroZo
                                 }
                             }
                         }
-                        detailUrl = tt;
+                        tooltip = tt;
                     }
                 }
             }
@@ -579,12 +579,12 @@ namespace DalroZo
                         if (loc2 > 0)
                         {
                             string txt = str.Substring(loc1 + 5, loc2 - loc1 - 5);
-                            if (!string.IsNullOrEmpty(urlStyle))
+                            if (!string.IsNullOrEmpty(linkUrl))
                             {
                                 string anchor = "";
                                 if (newWindow) { anchor = " target=_blank"; }
-                                str = str.Replace("{URL:" + txt + "}", "<a href=\"" + urlStyle + "\"" + anchor + ">" + txt + "</a>");
-                                urlStyle = "";
+                                str = str.Replace("{URL:" + txt + "}", "<a href=\"" + linkUrl + "\"" + anchor + ">" + txt + "</a>");
+                                linkUrl = "";
                             }
                             else
                             {
@@ -641,9 +641,9 @@ namespace DalroZo
                     titleBox += str;
                 }
                 string extraStyle = "";
-                if (hasURLField && !string.IsNullOrEmpty(urlStyle))
+                if (hasURLField && !string.IsNullOrEmpty(linkUrl))
                 {
-                    titleBox = "<div onclick=\"window.location.href=~" + urlStyle + "~\">" + titleBox + "</div>";
+                    titleBox = "<div onclick=\"window.location.href=~" + linkUrl + "~\">" + titleBox + "</div>";
                     extraStyle = "cursor:pointer;";
                 }
                 if (!string.IsNullOrEmpty(colorStyle))
@@ -665,7 +665,7 @@ namespace DalroZo
                     extraStyle = extraStyle + ";background:" + directReportColor;
                 }
                 if (chartNodeCount > 0) { rowData += ","; }
-                rowData += "[{v:'" + node.ToLower().Trim() + "', f:'" + titleBox.Replace("'", "").Replace("~", "\\'") + "'},'" + parent.ToLower().Trim() + "', '" + System.Web.HttpUtility.JavaScriptStringEncode(detailUrl) + "']\n";
+                rowData += "[{v:'" + node.ToLower().Trim() + "', f:'" + titleBox.Replace("'", "").Replace("~", "\\'") + "'},'" + parent.ToLower().Trim() + "', '" + System.Web.HttpUtility.JavaScriptStringEncode(tooltip) + "']\n";
                 if (!string.IsNullOrEmpty(extraStyle))
                 {
                     rowProperties += "data.setRowProperty(" + chartNodeCount + ",'style', '" + extraStyle + "');\n";
@@ -833,15 +833,15 @@ namespace DalroZo
                     }
                 }
                 string modalDetail = "";
-                if (hasURLField && !string.IsNullOrEmpty(urlStyle))
+                if (hasURLField && !string.IsNullOrEmpty(linkUrl))
                 {
-                    modalDetail = " onclick=\"window.location.href='" + urlStyle + "'\"";
+                    modalDetail = " onclick=\"window.location.href='" + linkUrl + "'\"";
                     outerDivStyle += ";cursor:pointer";
                 }
                 else
                 if (!string.IsNullOrEmpty(_DetailViewTemplate))
                 {
-                    modalDetail = " onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + this.detailUrl.Replace("[id]", lookupValue) + "', title:'Details'})}tdql1();\"";
+                    modalDetail = " onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailUrl.Replace("[id]", lookupValue) + "', title:'Details'})}tdql1();\"";
                     outerDivStyle += ";cursor:pointer";
                 }
                 if ((verticalChart) && (boxType == 0) && (nbrDirectReports == 1))
