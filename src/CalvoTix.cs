@@ -1042,57 +1042,57 @@ namespace DalroZo
             }
             if ((System.Web.HttpContext.Current.Cache[cacheName] == null) || (_CacheDuration == 0))
             {
-                string ws = _SiteName;
+                string siteName = _SiteName;
                 SPListItemCollection items = null;
                 try
                 {
-                    SPSite ss = null;
+                    SPSite site = null;
                     var isExternal = false;
-                    SPWeb webClient = null;
-                    if (!string.IsNullOrEmpty(ws))
+                    SPWeb web = null;
+                    if (!string.IsNullOrEmpty(siteName))
                     {
-                        if ((ws.StartsWith("[")) && (ws.EndsWith("]")))
+                        if ((siteName.StartsWith("[")) && (siteName.EndsWith("]")))
                         {
-                            ws = System.Web.HttpContext.Current.Request.QueryString[ws.Substring(1, ws.Length - 2)];
+                            siteName = System.Web.HttpContext.Current.Request.QueryString[siteName.Substring(1, siteName.Length - 2)];
                         }
-                        if (ws.StartsWith("http"))
+                        if (siteName.StartsWith("http"))
                         {
                             isExternal = true;
-                            ss = new SPSite(ws);
-                            webClient = ss.OpenWeb();
+                            site = new SPSite(siteName);
+                            web = site.OpenWeb();
                         }
                         else
                         {
-                            ss = SPContext.Current.Site;
-                            webClient = ss.OpenWeb(ws);
+                            site = SPContext.Current.Site;
+                            web = site.OpenWeb(siteName);
                         }
                     }
                     else
                     {
-                        webClient = SPContext.Current.Web;
+                        web = SPContext.Current.Web;
                     }
-                    string spList = _ListName;
-                    if (!string.IsNullOrEmpty(spList))
+                    string listName = _ListName;
+                    if (!string.IsNullOrEmpty(listName))
                     {
                         try
                         {
-                            if ((spList.StartsWith("[")) && (spList.EndsWith("]")))
+                            if ((listName.StartsWith("[")) && (listName.EndsWith("]")))
                             {
-                                spList = System.Web.HttpContext.Current.Request.QueryString[spList.Substring(1, spList.Length - 2)];
+                                listName = System.Web.HttpContext.Current.Request.QueryString[listName.Substring(1, listName.Length - 2)];
                             }
                             if (trace)
                             {
-                                dmp += "<li>opening List:" + SPHttpUtility.HtmlEncode(spList);
+                                dmp += "<li>opening List:" + SPHttpUtility.HtmlEncode(listName);
                             }
-                            myList = webClient.Lists[spList];
-                            string wenParam = "";
-                            if (!string.IsNullOrEmpty(ws))
+                            myList = web.Lists[listName];
+                            string webParam = "";
+                            if (!string.IsNullOrEmpty(siteName))
                             {
-                                wenParam = "&AEDVSite=" + SPHttpUtility.UrlKeyValueEncode(ws);
+                                webParam = "&AEDVSite=" + SPHttpUtility.UrlKeyValueEncode(siteName);
                             }
                             string dvlayouts = "/_layouts/";
                             if (SPVersion >= 15) { dvlayouts = "/_layouts/15/"; }
-                            detailUrl = SPContext.Current.Web.Url + dvlayouts + "AEDetailViewWebpart/AEDetailView.aspx?AEDVList=" + SPHttpUtility.UrlKeyValueEncode(spList) + wenParam + "&AEDVId=[id]&AEDVTemplate=DalroZo|" + _DetailViewTemplate;
+                            detailUrl = SPContext.Current.Web.Url + dvlayouts + "AEDetailViewWebpart/AEDetailView.aspx?AEDVList=" + SPHttpUtility.UrlKeyValueEncode(listName) + webParam + "&AEDVId=[id]&AEDVTemplate=DalroZo|" + _DetailViewTemplate;
                             listType = (int)myList.BaseTemplate;
                             listUrl = myList.RootFolder.ServerRelativeUrl;
                             if (trace)
@@ -1155,7 +1155,7 @@ namespace DalroZo
                         }
                         catch (Exception myex)
                         {
-                            lit += "<br>" + SPHttpUtility.HtmlEncode(spList) + ": Sharepoint List not found!<br>" + SPHttpUtility.HtmlEncode(myex.Message);
+                            lit += "<br>" + SPHttpUtility.HtmlEncode(listName) + ": Sharepoint List not found!<br>" + SPHttpUtility.HtmlEncode(myex.Message);
                             if (trace)
                             {
                                 dmp += "<br>" + myex.StackTrace;
@@ -1168,18 +1168,18 @@ namespace DalroZo
                         lit = "No Sharepoint List defined!";
                         return;
                     }
-                    if (!string.IsNullOrEmpty(ws))
+                    if (!string.IsNullOrEmpty(siteName))
                     {
                         if (isExternal)
                         {
-                            ss.Dispose();
+                            site.Dispose();
                         }
-                        webClient.Dispose();
+                        web.Dispose();
                     }
                 }
                 catch (Exception myex)
                 {
-                    lit = "<br>Site not found:" + SPHttpUtility.HtmlEncode(ws);
+                    lit = "<br>Site not found:" + SPHttpUtility.HtmlEncode(siteName);
                     if (trace)
                     {
                         dmp += "|" + SPHttpUtility.HtmlEncode(myex.Message);
@@ -1218,9 +1218,9 @@ namespace DalroZo
             {
                 if (fullTrace)
                 {
-                    foreach (DataColumn miCol in dt.Columns)
+                    foreach (DataColumn col in dt.Columns)
                     {
-                        dmp += "<br>- DT Column=" + miCol.ColumnName;
+                        dmp += "<br>- DT Column=" + col.ColumnName;
                     }
                 }
                 parentColumn = _ParentColumn.Replace(" ", "_x0020_");
