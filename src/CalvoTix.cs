@@ -318,8 +318,7 @@ namespace DalroZo
             base.CreateChildControls();
             string rtlOption = "";
             string wpClass = "";
-            var opt = _Options;
-            var arr = opt.Split('|');
+            var arr = _Options.Split('|');
             foreach (string option in arr)
             {
                 var optionName = option;
@@ -1237,7 +1236,7 @@ namespace DalroZo
                 }
                 if (rootNode == "current")
                 {
-                    Microsoft.SharePoint.SPUser currUser = Microsoft.SharePoint.SPContext.Current.Web.CurrentUser;
+                    SPUser currUser = SPContext.Current.Web.CurrentUser;
                     if (currUser != null)
                     {
                         rootNode = currUser.Name.ToLower();
