@@ -34,7 +34,7 @@ namespace DalroZo
         bool showPhoto = true;
         string lineWidth = "1";
         ArrayList Nodes = new ArrayList();
-        int listType = 100;
+        int listType = (int)SPListTemplateType.GenericList;
         string listUrl = "";
         string colorField = "Color";
         string urlField = "URL";
@@ -432,7 +432,7 @@ namespace DalroZo
             string colorStyle = "";
             string linkUrl = "";
             string tooltip = "";
-            if ((listType == 109) || (listType == 101))
+            if ((listType == (int)SPListTemplateType.PictureLibrary) || (listType == (int)SPListTemplateType.DocumentLibrary))
             {
                 photoColumn = "FileLeafRef";
                 photoField = "FileLeafRef";
@@ -1098,7 +1098,7 @@ namespace DalroZo
                             {
                                 dmp += "<br>List Type=" + listType + "<br>List Title=" + myList.Title + "<br>List URL=" + listUrl + "<br>List View URL=" + myList.DefaultViewUrl;
                             }
-                            isExternalList = (listType == 600); // if external List (e.g. SQL Server)
+                            isExternalList = (listType == (int)SPListTemplateType.ExternalList); // if external List (e.g. SQL Server)
                             hasAttachField = myList.Fields.ContainsField("Attachments");
                             hasPhotoField = myList.Fields.ContainsField(photoColumn);
                             hasColorField = myList.Fields.ContainsField(colorField);
@@ -1200,7 +1200,7 @@ namespace DalroZo
                 }
                 var arr = cf.Split(new char[] { '|' }, 7);
                 listType = int.Parse(arr[0]);
-                isExternalList = (listType == 600);
+                isExternalList = (listType == (int)SPListTemplateType.ExternalList);
                 if (trace)
                 {
                     dmp += "<li>ListType=" + listType;

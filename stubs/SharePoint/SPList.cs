@@ -16,7 +16,8 @@ namespace Microsoft.SharePoint
     {
         GenericList = 100,
         DocumentLibrary = 101,
-        PictureLibrary = 109
+        PictureLibrary = 109,
+        ExternalList = 600
     }
 
     public class SPListCollection
