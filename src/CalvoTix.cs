@@ -840,7 +840,7 @@ namespace DalroZo
                 else
                 if (!string.IsNullOrEmpty(_DetailViewTemplate))
                 {
-                    modalDetail = " onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + detailUrl.Replace("[id]", lookupValue) + "', title:'Details'})}tdql1();\"";
+                    modalDetail = " onclick=\"javascript:function showDetailDialog(){SP.UI.ModalDialog.showModalDialog({url:'" + detailUrl.Replace("[id]", lookupValue) + "', title:'Details'})}showDetailDialog();\"";
                     outerDivStyle += ";cursor:pointer";
                 }
                 if ((verticalChart) && (boxType == 0) && (nbrDirectReports == 1))
